@@ -1,6 +1,7 @@
 using NativeInterfaces;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 using static Constants;
 using STATUSCODE = Torritix.Common.DiagWrapper.Helper.STATUSCODE;
@@ -71,6 +72,23 @@ namespace ChargerDiagnosticWrapper.Tests
             Assert.True(Globals.gfContinueButtonPress);
             Assert.Equal("", wrapper.GetResults());
             Assert.Empty(wrapper.GetResultList());
+        }
+
+        [Fact]
+        public void ConfigurationListsTheShippedChargersInFileOrder()
+        {
+            using DiagWrapper wrapper = new DiagWrapper();
+            Assert.Equal("Charger 1,CHG1,Charger\nCharger 2,CHG2,Charger\n", wrapper.GetConfiguration());
+            string folder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Directory.CreateTempSubdirectory().FullName;
+            try
+            {
+                Assert.Equal("", wrapper.GetConfiguration());
+            }
+            finally
+            {
+                Environment.CurrentDirectory = folder;
+            }
         }
     }
 }
