@@ -80,7 +80,8 @@ namespace ChargerDiagnosticWrapper.Tests
             using DiagWrapper wrapper = new DiagWrapper();
             Assert.Equal("Charger 1,CHG1,Charger\nCharger 2,CHG2,Charger\n", wrapper.GetConfiguration());
             string folder = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = Directory.CreateTempSubdirectory().FullName;
+            DirectoryInfo empty = Directory.CreateTempSubdirectory();
+            Environment.CurrentDirectory = empty.FullName;
             try
             {
                 Assert.Equal("", wrapper.GetConfiguration());
@@ -88,6 +89,7 @@ namespace ChargerDiagnosticWrapper.Tests
             finally
             {
                 Environment.CurrentDirectory = folder;
+                empty.Delete();
             }
         }
     }
