@@ -29,7 +29,7 @@ namespace ChargerDiagnosticWrapper
         unsafe void Cleanup()
         {
             Diagnostic.TestEvent.Delete_1(this.ChargerTest);
-            if (this.mut != null) ((IDisposable)this.mut).Dispose();
+            if (this.mut != null) this.mut.Dispose();
             GC.KeepAlive(this);
         }
 
@@ -73,7 +73,7 @@ namespace ChargerDiagnosticWrapper
             try
             {
                 // Any nonzero native return counts as a pass.
-                TestStatus = (Diagnostic.TestEvent.TestOnDemand(this.ChargerTest, testId, _ucharDevId, (long)((ulong)0)) == 0UL) ? false : true;
+                TestStatus = Diagnostic.TestEvent.TestOnDemand(this.ChargerTest, testId, _ucharDevId, 0) != 0UL;
             }
             catch (Exception exc)
             {
@@ -143,7 +143,7 @@ namespace ChargerDiagnosticWrapper
             bool flag;
             try
             {
-                flag = (Diagnostic.TestEvent.IsSupported(this.ChargerTest) == 0UL) ? false : true;
+                flag = Diagnostic.TestEvent.IsSupported(this.ChargerTest) != 0UL;
             }
             catch (Exception exc)
             {
