@@ -37,7 +37,6 @@ namespace ChargerDiagnosticWrapper
         public unsafe bool RunTest(int testId, string devId, RunTestCallback RunTestcb)
         {
             bool TestStatus = false;
-            Exception exCAught = null;
             TestResults = "";
 
             Globals._cancel = false;
@@ -77,7 +76,6 @@ namespace ChargerDiagnosticWrapper
             }
             catch (Exception exc)
             {
-                exCAught = exc;
                 this.mut.ReleaseMutex();
                 System.Console.WriteLine(exc.Message);
                 Marshal.FreeHGlobal(_IPDevId);
@@ -199,7 +197,6 @@ namespace ChargerDiagnosticWrapper
             // has finished.
             Diagnostic.TestEvent.SetCancelFlag(this.ChargerTest, cancel);
             GC.KeepAlive(this);
-            return;
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -208,7 +205,6 @@ namespace ChargerDiagnosticWrapper
             if (disposing)
             {
                 this.Cleanup();
-                return;
             }
         }
         public void Dispose()
