@@ -138,10 +138,10 @@ namespace ChargerDiagnosticWrapper
 
             string devConfig = "";
             this.mut.WaitOne();
-            bool flag;
+            bool supported;
             try
             {
-                flag = Diagnostic.TestEvent.IsSupported(this.ChargerTest) != 0UL;
+                supported = Diagnostic.TestEvent.IsSupported(this.ChargerTest) != 0UL;
             }
             catch (Exception exc)
             {
@@ -152,7 +152,7 @@ namespace ChargerDiagnosticWrapper
             this.mut.ReleaseMutex();
             // The configuration file is read only when the native engine reports the charger as
             // supported. Otherwise an empty string is returned.
-            if (flag)
+            if (supported)
             {
 
                 System.IO.StreamReader myFile = null;
