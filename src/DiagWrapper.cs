@@ -21,14 +21,14 @@ namespace ChargerDiagnosticWrapper
 
         public unsafe DiagWrapper()
         {
-            this.ChargerTest = Diagnostic.TestEvent.Create_1();
+            this.ChargerTest = Diagnostic.TestEvent.Create();
             this.mut = new System.Threading.Mutex();
             this.TestResults = "";
             GC.KeepAlive(this);
         }
         unsafe void Cleanup()
         {
-            Diagnostic.TestEvent.Delete_1(this.ChargerTest);
+            Diagnostic.TestEvent.Delete(this.ChargerTest);
             if (this.mut != null) this.mut.Dispose();
             GC.KeepAlive(this);
         }

@@ -17,14 +17,14 @@ namespace Diagnostic
 {
     public unsafe struct TestEvent
     {
-        public static TestEvent* Create_1()
+        public static TestEvent* Create()
         {
             TestEvent* p = (TestEvent*)Marshal.AllocHGlobal(sizeof(TestEvent));
             *p = default(TestEvent);
             return p;
         }
 
-        public static void Delete_1(TestEvent* p)
+        public static void Delete(TestEvent* p)
         {
             Marshal.FreeHGlobal((IntPtr)p);
         }
